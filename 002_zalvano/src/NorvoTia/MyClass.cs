@@ -1,0 +1,9 @@
+namespace NorvoTia
+{
+    public class MyClass
+    {
+        public MyClass()
+        {
+        }
+    }
+}

@@ -1,0 +1,639 @@
+using System;
+using System.Security.Cryptography;
+using BlowFishCS;
+using LZ4s;
+
+namespace zalvano
+{
+    public class RelayConnector : SocketConnector
+    {
+        private static ulong INVALID_CLIENT_ID = 0xffffffffffffffff;
+
+        // 接続状態
+        public const Int32 CONNECT_STATE_UNCONNECTED = 0;  // 未接続
+        public const Int32 CONNECT_STATE_CONNECTED = 1;  // 接続中
+        public const Int32 CONNECT_STATE_DISCONNECT = 2;  // 正常切断
+        public const Int32 CONNECT_STATE_ERROR = 3;  // 異常切断
+
+        protected ProcessUnit m_ProcessUnit;
+        protected UInt32 m_uiSocketId;
+        protected Int32 m_iPort;
+        protected String m_pAddress;
+        protected Boolean m_bDirect;
+        protected Boolean m_bCompress;
+
+        protected ulong m_uiClientId;
+        protected ulong m_SendPUUID;
+
+        protected RSACryptoServiceProvider m_pRSA;
+
+        protected UInt32 m_CryptFlag;
+        protected Byte[] m_CryptCommonKey;
+        private BlowFish m_Blowfish;
+
+        public RelayConnector(Boolean bCompress)
+        {
+            try
+            {
+                m_uiSocketId = 0;
+                m_bDirect = false;
+                m_bCompress = bCompress;
+                m_iPort = 0;
+                m_pAddress = "0.0.0.0";
+                m_uiClientId = INVALID_CLIENT_ID;
+                m_SendPUUID = ProcessUnitManager.INVALID_PUUID;
+                m_ProcessUnit = null;
+                InitializeCryptoRSA();
+            }
+            catch (Exception e)
+            {
+                Utility.ZALVANO_TRACE_LOG(e.GetType().FullName + "の例外が発生しました。" + ((Object)e).ToString());
+                m_pRSA = null;
+            }
+        }
+
+        private void InitializeCryptoRSA()
+        {
+            Logger.MLNLOG_DEBUG("CRYPTO");
+            m_CryptFlag = 0;
+            m_CryptCommonKey = new Byte[16];
+            m_pRSA = new RSACryptoServiceProvider(1024);
+            RSAParameters param;
+            {
+                param = new RSAParameters();
+                Byte[] exp = new Byte[3];
+                exp[0] = 0x01;
+                exp[2] = 0x01;
+                param.Exponent = exp;
+
+                // RSA key material placeholders, to be supplied
+                param.Modulus = new Byte[128];
+                param.D = new Byte[128];
+                param.DP = new Byte[64];
+                param.DQ = new Byte[64];
+                param.InverseQ = new Byte[64];
+                param.P = new Byte[64];
+                param.Q = new Byte[64];
+
+                m_pRSA.ImportParameters(param);
+            }
+        }
+
+        public Boolean IsEndSetup()
+        {
+            if (m_uiClientId == INVALID_CLIENT_ID)
+            {
+                return false;
+            }
+
+            return true;
+        }
+
+        public Boolean IsAliveSocket()
+        {
+            if (m_uiSocketId == 0)
+            {
+                return false;
+            }
+            ConnectedSocket socket = GetSocketFromId(m_uiSocketId);
+            if (socket == null)
+            {
+                return false;
+            }
+            if (socket.IsDestroy() || (socket.IsConnected() == false))
+            {
+                return false;
+            }
+            return true;
+        }
+
+        public CONNECTOR_RET_CODE Setup(Int32 i_iPort, String i_pAddress)
+        {
+            CONNECTOR_RET_CODE result = CONNECTOR_RET_CODE.OK;
+            ConnectorThreadLock();
+            if (m_uiClientId == INVALID_CLIENT_ID)
+            {
+                m_CryptFlag = 0;
+                ConnectedSocket pSocket = CreateSocket(i_pAddress, i_iPort);
+                m_iPort = i_iPort;
+                m_pAddress = i_pAddress;
+
+                PACKET_CLC_REGCONNECTION_REQ req;
+                req = new PACKET_CLC_REGCONNECTION_REQ();
+                req.clientIdGlobal = 0;
+                EndianStream pDataStream =
+                    new EndianStream(EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
+                req.put(pDataStream);
+
+                PACKET_HEADER work;
+                work = new PACKET_HEADER();
+                work.type = m_bDirect ? (UInt32)781/*0x30d*/ : (UInt32)769/*0x301*/;
+                work.dadr = 0;
+                work.sadr = 0;
+                work.size = (UInt16)pDataStream.size();
+
+                EndianStream pPktStream =
+                    new EndianStream(EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
+                work.put(pPktStream);
+                pPktStream.combine(pDataStream);
+
+                PostMessage(pSocket, pPktStream.getBuffer(), pPktStream.size());
+                result = CONNECTOR_RET_CODE.OK;
+            }
+            ConnectorThreadUnlock();
+            return result;
+        }
+
+        public ConnectedSocket CreateSocket(String i_pAddress, Int32 i_iPort)
+        {
+            ConnectedSocket pSocket = m_pSocketManager.CreateConnectedSocket(
+                ConnectedSocket.DEFAULT_BUF_SIZE, ConnectedSocket.DEFAULT_BUF_SIZE);
+            pSocket.Connect(i_pAddress, i_iPort);
+            m_uiSocketId = pSocket.GetId();
+            RegisterSocket(pSocket);
+            Utility.ZALVANO_TRACE_LOG("RelayConnector::Create Socket " + m_uiSocketId.ToString());
+            return pSocket;
+        }
+
+        public override void DeregisterSocket(ConnectedSocket i_pSocket)
+        {
+            if (m_ProcessUnit != null)
+            {
+                MessageMeta meta = new MessageMeta(
+                    8193,
+                    772/*0x304*/,
+                    0,
+                    m_SendPUUID
+                );
+
+                EndianStream pStream =
+                    new EndianStream(EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
+                PACKET_CLC_CONDISCONNECTED packet;
+                packet.clientId = m_uiClientId;
+                packet.put(pStream);
+                meta.SetData(pStream.size(), pStream.getBuffer());
+
+                m_ProcessUnit.ReceiveMessage(meta);
+            }
+
+            base.DeregisterSocket(i_pSocket);
+            m_uiSocketId = 0;
+            m_uiClientId = INVALID_CLIENT_ID;
+            m_SendPUUID = ProcessUnitManager.INVALID_PUUID;
+        }
+
+        protected override Byte[] ParseMessage(DataBuffer i_pBuffer, UInt32 i_uiOffset, ref UInt32 o_uiSize)
+        {
+            Byte[] result = null;
+            o_uiSize = 0;
+
+            if (i_pBuffer.GetPos() > i_uiOffset)
+            {
+                UInt32 size = i_pBuffer.GetPos() - i_uiOffset;
+                if (size >= 22)
+                {
+                    result = i_pBuffer.GetBuf(i_uiOffset);
+                    EndianStream es = new EndianStream(result, 22,
+                        EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
+                    PACKET_HEADER pkt_h = new PACKET_HEADER();
+                    pkt_h.get(es);
+
+                    if ((size >= pkt_h.size + 22))
+                    {
+                        o_uiSize = (UInt32)(pkt_h.size + 22);
+                    }
+                }
+            }
+
+            if (o_uiSize > 0)
+            {
+                return result;
+            }
+            o_uiSize = 0;
+            return null;
+        }
+
+        protected override CONNECTOR_RET_CODE ProcMessage(ConnectedSocket i_pSocket, Byte[] i_pBytes, UInt32 i_uiSize)
+        {
+            CONNECTOR_RET_CODE result = CONNECTOR_RET_CODE.OK;
+            ConnectorThreadLock();
+            try
+            {
+                EndianStream es = new EndianStream(i_pBytes, i_uiSize,
+                    EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
+                PACKET_HEADER pkt_h = new PACKET_HEADER();
+                pkt_h.get(es);
+
+                switch (pkt_h.type)
+                {
+                    case 770/*0x302*/:
+                    case 782/*0x30e*/:
+                        {
+                            PACKET_CLC_REGCONNECTION_RES pkt_res = new PACKET_CLC_REGCONNECTION_RES();
+                            pkt_res.get(es);
+                            m_uiClientId = pkt_res.clientId;
+
+                            if (!m_bDirect)
+                            {
+                                m_SendPUUID = m_uiClientId;
+                            }
+
+                            KeyRequest();    // 鍵交換による暗号化設定
+                            break;
+                        }
+                    case 774/*0x306*/:
+                    case 784/*0x310*/:
+                        {
+                            PACKET_HEADER pkt_h2 = new PACKET_HEADER();
+                            pkt_h2.get(es);
+                            if (pkt_h2.type == 792/*0x318*/)
+                            {
+                                PACKET_PNW_PUID tmpPuid = new PACKET_PNW_PUID();
+                                tmpPuid.get(es);
+                                m_SendPUUID = tmpPuid.puUniqueId;
+                            }
+                            else
+                            {
+                                // プロセスユニットへ転送
+                                MessageMeta meta = new MessageMeta(
+                                    8193,
+                                    pkt_h2.type,
+                                    pkt_h2.dadr,
+                                    pkt_h2.sadr
+                                );
+                                Byte[] data = meta.GetDataBuffer(pkt_h2.size);
+                                es.read(data, meta.size());
+                                m_ProcessUnit.ReceiveMessage(meta);
+                            }
+                            break;
+                        }
+                    case 777/*0x309*/:
+                    case 778/*0x30a*/:
+                        {
+                            if (m_pRSA != null && pkt_h.size > 0)
+                            {
+                                Byte[] work = new Byte[pkt_h.size];
+                                if (work != null)
+                                {
+                                    es.read(work, pkt_h.size);
+                                    m_CryptCommonKey = m_pRSA.Decrypt(work, false);
+                                    m_CryptFlag = (778 == pkt_h.type) ? 3u : 1u;
+                                    m_Blowfish = new BlowFish(m_CryptCommonKey);
+                                }
+                            }
+                            break;
+                        }
+                    case 779/*0x30b*/:
+                    case 780/*0x30c*/:
+                    case 785/*0x311*/:
+                    case 786/*0x312*/:
+                        {
+                            UInt16 origSize;
+                            es.get(out origSize);
+                            UInt16 dataSize = (UInt16)(pkt_h.size - 2);
+                            Byte[] encData = new Byte[dataSize];
+
+                            Byte[] work = es.readRest();
+                            es.addReadPos(dataSize);
+
+                            Byte[] decData = null;
+                            Byte[] decomp = null;
+                            UInt16 decSize = 0;
+
+                            if (DecryptData(work, dataSize, ref encData))
+                            {
+                                if ((780 == pkt_h.type) || (786 == pkt_h.type))
+                                {
+                                    Int32 decompSize = 65536;
+                                    decData = new Byte[decompSize];
+                                    Int32 tmpSize = LZ4Codec.Decode32(
+                                        encData, 0, origSize,
+                                        decData, 0, decompSize, false);
+                                    if (tmpSize <= 0)
+                                    {
+                                        throw new Exception("Decompress Error");
+                                    }
+
+                                    decomp = decData;
+                                    decSize = (UInt16)tmpSize;
+                                }
+                                else
+                                {
+                                    decomp = encData;
+                                    decSize = origSize;
+                                }
+                            }
+
+                            if (decomp == null)
+                            {
+                                throw new Exception("Decrypt Error");
+                            }
+
+                            {
+                                PACKET_HEADER pkt_h2 = new PACKET_HEADER();
+                                EndianStream es2 = new EndianStream(decomp, decSize,
+                                    EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
+                                pkt_h2.get(es2);
+
+                                if (pkt_h2.type == 792/*0x318*/)
+                                {
+                                    PACKET_PNW_PUID tmpPuid = new PACKET_PNW_PUID();
+                                    tmpPuid.get(es2);
+                                    m_SendPUUID = tmpPuid.puUniqueId;
+                                }
+                                else
+                                {
+                                    // プロセスユニットへ転送
+                                    MessageMeta meta = new MessageMeta(
+                                        8193,
+                                        pkt_h2.type,
+                                        pkt_h2.dadr,
+                                        pkt_h2.sadr
+                                    );
+                                    Byte[] data = meta.GetDataBuffer(pkt_h2.size);
+                                    es2.read(data, meta.size());
+                                    m_ProcessUnit.ReceiveMessage(meta);
+                                }
+                            }
+                            break;
+                        }
+                    case 787/*0x313*/:
+                        {
+                            // プロセスユニットへ転送
+                            MessageMeta meta = new MessageMeta(
+                                8193,
+                                pkt_h.type,
+                                pkt_h.dadr,
+                                pkt_h.sadr
+                            );
+                            Byte[] data = meta.GetDataBuffer(pkt_h.size);
+                            es.read(data, meta.size());
+                            m_ProcessUnit.ReceiveMessage(meta);
+                            break;
+                        }
+                    default:
+                        {
+                            Utility.DNALOG_DNA_DEBUG_RT(
+                                    "recv unknown type node packet (pkttype=0x%08x, dst=0x%016llx, src=0x%016llx)",
+                                    pkt_h.type, pkt_h.dadr, pkt_h.sadr);
+
+                            String err = String.Format("Parse Error : Unknown PacketID {0:d} ln.RelayConnector", pkt_h.type);
+                            throw new Exception(err);
+                        }
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(((Object)e).ToString());
+            }
+            ConnectorThreadUnlock();
+            return result;
+        }
+
+        public CONNECTOR_RET_CODE Post(MessageMeta i_pMeta)
+        {
+            if (m_pRSA == null)
+            {
+                return CONNECTOR_RET_CODE.ERROR;
+            }
+
+            ConnectedSocket pSocket = GetSocketFromId(m_uiSocketId);
+            if (pSocket == null)
+            {
+                Utility.DNALOG_DNA_DEBUG_RT("RelayConnector::Packet Not Found (pkt=0x%x)", m_uiSocketId);
+                return CONNECTOR_RET_CODE.ERROR;
+            }
+
+            PACKET_HEADER pkt_h;
+            pkt_h.type = i_pMeta.id;
+            pkt_h.dadr = i_pMeta.dadr;
+            pkt_h.sadr = i_pMeta.sadr;
+            pkt_h.size = (UInt16)i_pMeta.size();
+
+            EndianStream pData =
+                new EndianStream(EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
+            pkt_h.put(pData);
+            pData.write(i_pMeta.data(), i_pMeta.size());
+
+            PACKET_HEADER pktSend = new PACKET_HEADER();
+            pktSend.type = 0;
+            EndianStream pPktOut =
+                new EndianStream(EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
+            if ((m_CryptFlag & 1u) == 0)
+            {
+                pktSend.type = m_bDirect ? (UInt32)784/*0x310*/ : (UInt32)774/*0x306*/;
+                pktSend.dadr = 0;
+                pktSend.sadr = 0;
+                pktSend.size = (UInt16)pData.size();
+
+                pktSend.put(pPktOut);
+                pPktOut.combine(pData);
+            }
+            else
+            {
+                Byte[] pTmpData = null;
+                Byte[] pDataBlow = null;
+                Byte[] tmpData = pData.getBuffer();
+                UInt16 tmpSize = (UInt16)pData.size();
+                if ((m_CryptFlag & 2u) != 0)
+                {
+                    Int32 compSize = LZ4Codec.MaximumOutputLength(tmpSize);
+                    pTmpData = new Byte[compSize];
+                    Int32 cSize = LZ4Codec.Encode32(
+                        tmpData, 0, tmpSize,
+                        pTmpData, 0, compSize);
+                    if (0 < cSize && cSize < tmpSize)
+                    {
+                        tmpSize = (UInt16)cSize;
+                        tmpData = pTmpData;
+                        pktSend.type = m_bDirect ? (UInt32)786/*0x312 */: (UInt32)780/*0x30c*/;
+                    }
+                }
+
+                UInt32 cryptSize = GetEncryptDataSize(tmpSize);
+                if (0xfffe <= cryptSize)
+                {
+                    String msg = String.Format("Failed to encrypt. size = 0x{0:X}, pkttype=0x{1:X}, dst=0x{2:X}, src=0x{3:X}",
+                        cryptSize, i_pMeta.id, i_pMeta.dadr, i_pMeta.sadr);
+                    Utility.ZALVANO_TRACE_LOG(msg);
+                }
+
+                if (EncryptData(tmpData, tmpSize, ref pDataBlow) == false)
+                {
+                    String msg = String.Format("Failed to encrypt. pkttype=0x{0:X}, dst=0x{1:X}, src=0x{2:X}",
+                        i_pMeta.id, i_pMeta.dadr, i_pMeta.sadr);
+                    Utility.ZALVANO_TRACE_LOG(msg);
+                }
+
+                if (pktSend.type == 0)
+                {
+                    pktSend.type = m_bDirect ? (UInt32)785/*0x311*/ : (UInt32)779/*0x30b*/;
+                }
+
+                pktSend.dadr = 0;
+                pktSend.sadr = 0;
+                pktSend.size = (UInt16)(cryptSize + 2);
+
+                pktSend.put(pPktOut);
+                pPktOut.put(tmpSize);
+                pPktOut.write(pDataBlow, (UInt32)cryptSize);
+            }
+
+            return PostMessage(pSocket, pPktOut.getBuffer(), pPktOut.size());
+        }
+
+        public void RegistRequestProcessUnit()
+        {
+            if (!m_bDirect)
+            {
+                return;
+            }
+
+            ConnectedSocket pSocket = GetSocketFromId(m_uiSocketId);
+            if (pSocket == null)
+            {
+                Utility.DNALOG_DNA_DEBUG_RT("RelayConnector::Packet Not Found (pkt=0x%x)", m_uiSocketId);
+                return;
+            }
+
+            PACKET_HEADER pkt_h;
+            pkt_h = new PACKET_HEADER();
+            pkt_h.type = 791/*0x317*/;
+            pkt_h.dadr = 0;
+            pkt_h.sadr = m_uiClientId;
+            pkt_h.size = 0;
+            EndianStream pStream =
+                new EndianStream(EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
+            pkt_h.put(pStream);
+            PostMessage(pSocket, pStream.getBuffer(), pStream.size());
+        }
+
+        protected void KeyRequest()
+        {
+            ConnectedSocket pSocket = GetSocketFromId(m_uiSocketId);
+            if (pSocket == null)
+            {
+                Utility.DNALOG_DNA_DEBUG_RT("RelayConnector::Packet Not Found (pkt=0x%x)", m_uiSocketId);
+                return;
+            }
+
+            if (m_pRSA == null)
+                return;
+
+            Byte[] tmpKey = m_pRSA.ExportParameters(false).Modulus;
+            Int32 keyLen = tmpKey.Length;
+
+            EndianStream pData =
+                new EndianStream(tmpKey, (UInt32)keyLen, EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
+
+            PACKET_HEADER pkt_h;
+            pkt_h.type = m_bCompress ? (UInt32)776/* 0x308*/ : (UInt32)775/*0x307*/;
+            pkt_h.dadr = 0;
+            pkt_h.sadr = 0;
+            pkt_h.size = (UInt16)pData.size();
+
+            EndianStream pPktStream =
+                new EndianStream(EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
+            pkt_h.put(pPktStream);
+            pPktStream.combine(pData);
+
+            PostMessage(pSocket, pPktStream.getBuffer(), pPktStream.size());
+        }
+
+        public void SetProcessUnit(ProcessUnit rUnit)
+        {
+            m_ProcessUnit = rUnit;
+        }
+
+        public void SetDirectMode(Boolean bDirect)
+        {
+            m_bDirect = bDirect;
+        }
+
+        public UInt32 GetEncryptDataSize(UInt32 i_uiOrigDataSize)
+        {
+            Int64 calc = (i_uiOrigDataSize + 7L) & -8L;
+            if (calc < 0)
+            {
+                calc = 0;
+            }
+            return (UInt32)calc;
+        }
+
+        private Boolean DecryptData(byte[] i_pEncData, UInt32 i_uiEncDataSize, ref byte[] o_pDecData)
+        {
+            if ((i_uiEncDataSize & 7u) == 0)   // BLOWFISHブロック単位の暗号化のため
+            {
+                Byte[] iv = new Byte[8];
+                m_Blowfish.IV = iv;
+                o_pDecData = m_Blowfish.Decrypt_CBC(i_pEncData);
+                return true;
+            }
+            return false;
+        }
+
+        private Boolean EncryptData(Byte[] i_pOrigData, UInt32 i_uiOrigDataSize, ref Byte[] o_pEncData)
+        {
+            if (i_uiOrigDataSize > 0)
+            {
+                Byte[] iv = new Byte[8];
+                m_Blowfish.SetRandomIV();
+                m_Blowfish.IV = iv;
+                o_pEncData = m_Blowfish.Encrypt_CBC(i_pOrigData);
+                return true;
+            }
+            return false;
+        }
+
+        public ulong SendPUUID
+        {
+            get
+            {
+                return m_SendPUUID;
+            }
+        }
+
+        public ulong ClientID
+        {
+            get
+            {
+                return m_uiClientId;
+            }
+        }
+
+        public UInt32 SocketID
+        {
+            get
+            {
+                return m_uiSocketId;
+            }
+        }
+
+        public UInt32 CryptFlag
+        {
+            get
+            {
+                return m_CryptFlag;
+            }
+        }
+        public Byte[] CryptCommonKey
+        {
+            get
+            {
+                return m_CryptCommonKey;
+            }
+        }
+        public void GetConnectStateErrorCode(out Int32 state, out Int32 errorCode)
+        {
+            ConnectedSocket socket = GetSocketFromId(m_uiSocketId);
+            if (socket == null)
+            {
+                state = CONNECT_STATE_UNCONNECTED;
+                errorCode = 0;
+                return;
+            }
+            state = socket.GetConnectState();
+            errorCode = socket.GetConnectErrorCode();
+        }
+    }
+}
