@@ -11,8 +11,11 @@ namespace zalvano
 	{
 		public enum EventFlag : int
 		{
+			EVENT_FLAG_NONE	= 0,
 			READ	= 1,
 			WRITE	= 2,
+			EVENT_FLAG_WRITE_BIT	= WRITE,
+			EVENT_FLAG_READ_WRITE	= READ | WRITE,
 		};
 
 		public enum SocketReturnCode : int
@@ -113,7 +116,7 @@ namespace zalvano
 		/// 
 		/// @return SocketReturnCode	ERROR == 失敗
 		/// 
-		public SocketReturnCode EnableNonBlocking(bool on, int milliSec)
+		public SocketReturnCode EnableNonBlocking(bool on, int milliSec = 0)
 		{
 			SocketReturnCode rc = SocketReturnCode.ERROR;
 

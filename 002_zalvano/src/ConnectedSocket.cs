@@ -561,7 +561,7 @@ namespace zalvano
 				res = retSocket;
 			}
 			else if(m_Connector == null ||
-					(m_Connector.NotifyReceive(this, m_pRecvBuf)) == SocketReturnCode.OK)
+					(m_Connector.NotifyReceive(this, m_pRecvBuf)) == Connector.CONNECTOR_RET_CODE.OK)
 			{
 				res = SocketReturnCode.OK;
 			}

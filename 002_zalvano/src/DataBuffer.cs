@@ -69,7 +69,7 @@ namespace zalvano
         /// <summary>
         /// get buffer.
         /// </summary>
-        public Byte[] GetBuf(UInt32 i_uiIndex)
+        public Byte[] GetBuf(UInt32 i_uiIndex = 0)
         {
             if (i_uiIndex >= m_uiPos)
             {

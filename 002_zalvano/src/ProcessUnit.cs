@@ -297,7 +297,7 @@ public class ProcessUnit {
         }
         if(IdxForNotFound < 0)  return MessageMeta.MSGMETA_RET_CODE.MSGMETA_RET_ERROR;
 
-        if((m_RelayConnector[IdxForNotFound].Post(metaData)) == PU_RET_CODE.OK) return MessageMeta.MSGMETA_RET_CODE.MSGMETA_RET_SUCCEEDED;
+        if((m_RelayConnector[IdxForNotFound].Post(metaData)) == Connector.CONNECTOR_RET_CODE.OK) return MessageMeta.MSGMETA_RET_CODE.MSGMETA_RET_SUCCEEDED;
         return MessageMeta.MSGMETA_RET_CODE.MSGMETA_RET_ERROR;
     }
 
