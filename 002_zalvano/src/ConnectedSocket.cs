@@ -290,9 +290,9 @@ namespace zalvano
 					res = Recv(pRecv, uiAvailable, ref uiSize);
 					if(res == SocketReturnCode.OK || res == SocketReturnCode.AGAIN)
 					{
-						if(res == SocketReturnCode.AGAIN || m_pRecvBuf.Available() == 0)
+						if((res == SocketReturnCode.AGAIN || m_pRecvBuf.Available() == 0) && m_sd.Available > 0)
 						{
-							// 再度受信必要。ノンブロック時にバッファがあるうちは中途ブロックでもループする。
+							// 再度受信必要。ソケットは実際にはブロックするので、受信待ちのデータがあるうちだけループする。
 							bRetryFlag = true;
 						}
 					}
