@@ -9,6 +9,12 @@ public class RecordingUnit : ProcessUnit
 	public readonly List<MessageMeta> Seen = new List<MessageMeta>();
 	public readonly List<EVENT> Events = new List<EVENT>();
 	public Func<MessageMeta, MSGPROC_RET_CODE> Answer;
+	public bool Done;
+
+	protected override int ProcUpdate()
+	{
+		return Done ? 1 : base.ProcUpdate();
+	}
 
 	protected override MSGPROC_RET_CODE ProcMessage(MessageMeta i_pMeta)
 	{

@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace zalvano
 {
 	/// <summary>
-	/// Reports milliseconds accumulated since Start.
+	/// Reports the milliseconds since the last Start.
 	/// </summary>
 	public class MilliSecTimer
 	{
@@ -18,17 +18,14 @@ namespace zalvano
 		
 		public void Start ()
 		{
-			m_StopWatch.Start();
+			m_StopWatch.Restart();
 			m_Elapse = 0;
 		}
 		
 		public long GetTick()
 		{
 			m_StopWatch.Stop();
-			// ElapsedMilliseconds is cumulative and the stopwatch is never reset, so each call
-			// adds the whole total again. For example, calls at 10 ms and then 20 ms return 10 and
-			// then 30.
-			m_Elapse += m_StopWatch.ElapsedMilliseconds;
+			m_Elapse = m_StopWatch.ElapsedMilliseconds;
 			m_StopWatch.Start();
 
 			return m_Elapse;

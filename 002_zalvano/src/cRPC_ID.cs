@@ -388,11 +388,13 @@ namespace zalvano
 
 			var healthCheckInfo =  this.mHealthCheckBlockInfoMap.First().Value;
 
-			// The round-robin id only selects between the first entry and the enumerator's first
-			// entry, which are the same block, so in practice the first block in dictionary order
-			// is always picked.
+			// Picks the block after the round-robin id in the map's order, and the first block after
+			// the last one or when the id is not in the map.
 			if (this.mHealthCheckBlockInfoMap.ContainsKey(this.mRoundRobinBlockId) && healthCheckCount > 1)
 			{
+				while (enumerator.MoveNext() && enumerator.Current.Key != this.mRoundRobinBlockId)
+				{
+				}
 				if (enumerator.MoveNext())
 				{
 					healthCheckInfo = enumerator.Current.Value;
