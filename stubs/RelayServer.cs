@@ -137,12 +137,13 @@ namespace RelayServerStandIn
 					byte[] data = new byte[payload.Length - 2];
 					Array.Copy(payload, 2, data, 0, data.Length);
 					data = client.Key.Decrypt_CBC(data);
-					byte[] inner = new byte[65536];
+					byte[] inner = data;
 					int innerSize = origSize;
 					if (type == 0x30c || type == 0x312)
+					{
+						inner = new byte[65536];
 						innerSize = LZ4Codec.Decode32(data, 0, origSize, inner, 0, inner.Length, false);
-					else
-						inner = data;
+					}
 					if (innerSize > 0)
 						Forward(Slice(inner, innerSize));
 					break;

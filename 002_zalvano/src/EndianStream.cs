@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace zalvano
@@ -97,10 +96,6 @@ namespace zalvano
 
 		private ulong getValue(int bytes)
 		{
-			if (m_ReadPos + bytes > m_Data.Count)
-			{
-				throw new IndexOutOfRangeException("EndianStream: read past the end");
-			}
 			ulong value = 0;
 			for (int i = 0; i < bytes; i++)
 			{
