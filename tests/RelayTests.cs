@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using RelayServerStandIn;
@@ -81,6 +83,20 @@ public class RelayTests : IDisposable
 		peer.Connector.GetConnectStateErrorCode(out int state, out int error);
 		Assert.Equal(RelayConnector.CONNECT_STATE_CONNECTED, state);
 		Assert.Equal(0, error);
+	}
+
+	[Fact]
+	public void BlockingConnectToAClosedPortFails()
+	{
+		TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+		closed.Start();
+		int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+		closed.Stop();
+
+		ConnectedSocket socket = new ConnectedSocket(4096, 4096);
+		Assert.Equal(-1, socket.Connect("127.0.0.1", port));
+		Assert.Equal(ConnectedSocket.CONNECT_STATE_ERROR, socket.GetConnectState());
+		Assert.NotEqual(0, socket.GetConnectErrorCode());
 	}
 
 	[Fact]

@@ -95,6 +95,11 @@ namespace zalvano
 							break;
 						case 10048: // WSAEADDRINUSE:必要なアドレスが使用中で利用できません。ポートが取れなかった等
 							break;
+						default:
+							iResult = RESULT_ERROR;
+							m_ConnectState = CONNECT_STATE_ERROR;
+							m_ConnectErrorCode = se.ErrorCode;
+							break;
 					}
 				}
 				catch (Exception e)

@@ -498,6 +498,7 @@ namespace zalvano
                     String msg = String.Format("Failed to encrypt. size = 0x{0:X}, pkttype=0x{1:X}, dst=0x{2:X}, src=0x{3:X}",
                         cryptSize, i_pMeta.id, i_pMeta.dadr, i_pMeta.sadr);
                     Utility.ZALVANO_TRACE_LOG(msg);
+                    return CONNECTOR_RET_CODE.ERROR;
                 }
 
                 if (EncryptData(tmpData, tmpSize, ref pDataBlow) == false)
