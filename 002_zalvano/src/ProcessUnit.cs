@@ -399,7 +399,7 @@ public class ProcessUnit {
 		    Id,
 		    GId,
 		    i_pMeta.id,
-		    i_pMeta.type == 0x2000u ? "lpu" : "gpu",
+		    i_pMeta.type == (uint)MSGMETA_TYPE_LIB.MSGMETA_TYPE_LIB_PU_BEGIN___ ? "lpu" : "gpu",
 		    i_pMeta.sadr
 		    );
 	      break;

@@ -38,7 +38,7 @@ public class ProcessUnitBank{
         pNewProcessUnit = factory.CreateProcessUnit();
 
         if(pNewProcessUnit != null){
-            if(pNewProcessUnit.Initialize(i_bThread) == 0){
+            if(pNewProcessUnit.Initialize(i_bThread) == ProcessUnit.PU_RET_CODE.OK){
                 // The connection ID is cast to uint here. GenerateProcessUnitUniqueIdReal reads
                 // m_uiConnectionId directly instead.
                 uiId = AddProcessUnitReal(pNewProcessUnit, (uint)m_uiConnectionId, 

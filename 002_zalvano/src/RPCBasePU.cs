@@ -157,7 +157,7 @@ namespace zalvano
 		{
 			//	Create MessageMeta
 			MessageMeta	ptMeta	=	new MessageMeta(
-					0x2001u,
+					(uint)MSGMETA_TYPE_LIB.MSGMETA_TYPE_LIB_PU_TOGLOBAL,
 					PU_MessageType.MESSAGE_RPC,
 					destID,
 					srcID

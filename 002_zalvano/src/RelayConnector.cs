@@ -202,8 +202,8 @@ namespace zalvano
             if (m_ProcessUnit != null)
             {
                 MessageMeta meta = new MessageMeta(
-                    8193,
-                    772/*0x304*/,
+                    (UInt32)MSGMETA_TYPE_LIB.MSGMETA_TYPE_LIB_PU_TOGLOBAL,
+                    (UInt32)PACKET_TYPE_LIB.PKTTYPE_CLC_CONDISCONNECTED,
                     0,
                     m_SendPUUID
                 );
@@ -298,7 +298,7 @@ namespace zalvano
                             {
                                 // プロセスユニットへ転送
                                 MessageMeta meta = new MessageMeta(
-                                    8193,
+                                    (UInt32)MSGMETA_TYPE_LIB.MSGMETA_TYPE_LIB_PU_TOGLOBAL,
                                     pkt_h2.type,
                                     pkt_h2.dadr,
                                     pkt_h2.sadr
@@ -387,7 +387,7 @@ namespace zalvano
                                 {
                                     // プロセスユニットへ転送
                                     MessageMeta meta = new MessageMeta(
-                                        8193,
+                                        (UInt32)MSGMETA_TYPE_LIB.MSGMETA_TYPE_LIB_PU_TOGLOBAL,
                                         pkt_h2.type,
                                         pkt_h2.dadr,
                                         pkt_h2.sadr
@@ -403,7 +403,7 @@ namespace zalvano
                         {
                             // プロセスユニットへ転送
                             MessageMeta meta = new MessageMeta(
-                                8193,
+                                (UInt32)MSGMETA_TYPE_LIB.MSGMETA_TYPE_LIB_PU_TOGLOBAL,
                                 pkt_h.type,
                                 pkt_h.dadr,
                                 pkt_h.sadr
