@@ -47,7 +47,7 @@ namespace zalvano
             }
             catch (Exception e)
             {
-                Utility.ZALVANO_TRACE_LOG(e.GetType().FullName + "の例外が発生しました。" + ((Object)e).ToString());
+                Utility.ZALVANO_TRACE_LOG(e.GetType().FullName + "の例外が発生しました。" + e.ToString());
                 m_pRSA = null;
             }
         }
@@ -169,7 +169,7 @@ namespace zalvano
 
                 PACKET_HEADER work;
                 work = new PACKET_HEADER();
-                work.type = m_bDirect ? (UInt32)781/*0x30d*/ : (UInt32)769/*0x301*/;
+                work.type = m_bDirect ? 0x30du : 0x301u;
                 work.dadr = 0;
                 work.sadr = 0;
                 work.size = (UInt16)pDataStream.size();
@@ -268,8 +268,8 @@ namespace zalvano
 
                 switch (pkt_h.type)
                 {
-                    case 770/*0x302*/:
-                    case 782/*0x30e*/:
+                    case 0x302:
+                    case 0x30e:
                         {
                             PACKET_CLC_REGCONNECTION_RES pkt_res = new PACKET_CLC_REGCONNECTION_RES();
                             pkt_res.get(es);
@@ -283,12 +283,12 @@ namespace zalvano
                             KeyRequest();    // 鍵交換による暗号化設定
                             break;
                         }
-                    case 774/*0x306*/:
-                    case 784/*0x310*/:
+                    case 0x306:
+                    case 0x310:
                         {
                             PACKET_HEADER pkt_h2 = new PACKET_HEADER();
                             pkt_h2.get(es);
-                            if (pkt_h2.type == 792/*0x318*/)
+                            if (pkt_h2.type == 0x318)
                             {
                                 PACKET_PNW_PUID tmpPuid = new PACKET_PNW_PUID();
                                 tmpPuid.get(es);
@@ -309,8 +309,8 @@ namespace zalvano
                             }
                             break;
                         }
-                    case 777/*0x309*/:
-                    case 778/*0x30a*/:
+                    case 0x309:
+                    case 0x30a:
                         {
                             if (m_pRSA != null && pkt_h.size > 0)
                             {
@@ -319,16 +319,16 @@ namespace zalvano
                                 {
                                     es.read(work, pkt_h.size);
                                     m_CryptCommonKey = m_pRSA.Decrypt(work, false);
-                                    m_CryptFlag = (778 == pkt_h.type) ? 3u : 1u;
+                                    m_CryptFlag = (0x30a == pkt_h.type) ? 3u : 1u;
                                     m_Blowfish = new BlowFish(m_CryptCommonKey);
                                 }
                             }
                             break;
                         }
-                    case 779/*0x30b*/:
-                    case 780/*0x30c*/:
-                    case 785/*0x311*/:
-                    case 786/*0x312*/:
+                    case 0x30b:
+                    case 0x30c:
+                    case 0x311:
+                    case 0x312:
                         {
                             UInt16 origSize;
                             es.get(out origSize);
@@ -344,7 +344,7 @@ namespace zalvano
 
                             if (DecryptData(work, dataSize, ref encData))
                             {
-                                if ((780 == pkt_h.type) || (786 == pkt_h.type))
+                                if ((0x30c == pkt_h.type) || (0x312 == pkt_h.type))
                                 {
                                     Int32 decompSize = 65536;
                                     decData = new Byte[decompSize];
@@ -377,7 +377,7 @@ namespace zalvano
                                     EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
                                 pkt_h2.get(es2);
 
-                                if (pkt_h2.type == 792/*0x318*/)
+                                if (pkt_h2.type == 0x318)
                                 {
                                     PACKET_PNW_PUID tmpPuid = new PACKET_PNW_PUID();
                                     tmpPuid.get(es2);
@@ -399,7 +399,7 @@ namespace zalvano
                             }
                             break;
                         }
-                    case 787/*0x313*/:
+                    case 0x313:
                         {
                             // プロセスユニットへ転送
                             MessageMeta meta = new MessageMeta(
@@ -426,7 +426,7 @@ namespace zalvano
             }
             catch (Exception e)
             {
-                Console.WriteLine(((Object)e).ToString());
+                Console.WriteLine(e.ToString());
             }
             ConnectorThreadUnlock();
             return result;
@@ -463,7 +463,7 @@ namespace zalvano
                 new EndianStream(EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
             if ((m_CryptFlag & 1u) == 0)
             {
-                pktSend.type = m_bDirect ? (UInt32)784/*0x310*/ : (UInt32)774/*0x306*/;
+                pktSend.type = m_bDirect ? 0x310u : 0x306u;
                 pktSend.dadr = 0;
                 pktSend.sadr = 0;
                 pktSend.size = (UInt16)pData.size();
@@ -488,7 +488,7 @@ namespace zalvano
                     {
                         tmpSize = (UInt16)cSize;
                         tmpData = pTmpData;
-                        pktSend.type = m_bDirect ? (UInt32)786/*0x312 */: (UInt32)780/*0x30c*/;
+                        pktSend.type = m_bDirect ? 0x312u : 0x30cu;
                     }
                 }
 
@@ -510,7 +510,7 @@ namespace zalvano
 
                 if (pktSend.type == 0)
                 {
-                    pktSend.type = m_bDirect ? (UInt32)785/*0x311*/ : (UInt32)779/*0x30b*/;
+                    pktSend.type = m_bDirect ? 0x311u : 0x30bu;
                 }
 
                 pktSend.dadr = 0;
@@ -519,7 +519,7 @@ namespace zalvano
 
                 pktSend.put(pPktOut);
                 pPktOut.put(tmpSize);
-                pPktOut.write(pDataBlow, (UInt32)cryptSize);
+                pPktOut.write(pDataBlow, cryptSize);
             }
 
             return PostMessage(pSocket, pPktOut.getBuffer(), pPktOut.size());
@@ -541,7 +541,7 @@ namespace zalvano
 
             PACKET_HEADER pkt_h;
             pkt_h = new PACKET_HEADER();
-            pkt_h.type = 791/*0x317*/;
+            pkt_h.type = 0x317;
             pkt_h.dadr = 0;
             pkt_h.sadr = m_uiClientId;
             pkt_h.size = 0;
@@ -570,7 +570,7 @@ namespace zalvano
                 new EndianStream(tmpKey, (UInt32)keyLen, EndianStream.STREAM_ENDIAN.STREAM_ENDIAN_LITTLE);
 
             PACKET_HEADER pkt_h;
-            pkt_h.type = m_bCompress ? (UInt32)776/* 0x308*/ : (UInt32)775/*0x307*/;
+            pkt_h.type = m_bCompress ? 0x308u : 0x307u;
             pkt_h.dadr = 0;
             pkt_h.sadr = 0;
             pkt_h.size = (UInt16)pData.size();
