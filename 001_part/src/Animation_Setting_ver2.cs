@@ -25,7 +25,7 @@ public class Animation_Setting_ver2 : MonoBehaviour {
 	AnimationClipPair[] clipPairs;
 	AnimationClip newClip;
 
-	string ss;
+	string clipPath;
 	bool change = false;
 	
 	public Animation_Setting_ver2(){
@@ -47,8 +47,8 @@ public class Animation_Setting_ver2 : MonoBehaviour {
 		// clears it to force a fresh swap.
 		if (change == false) {
 			foreach (AnimationClipPair originalPair in originalPairs) {
-				ss = "Model/Animations/" + AnimationPrefab;
-				newClip = Resources.Load (ss, typeof(AnimationClip)) as AnimationClip;
+				clipPath = "Model/Animations/" + AnimationPrefab;
+				newClip = Resources.Load (clipPath, typeof(AnimationClip)) as AnimationClip;
 				originalPair.overrideClip = newClip;
 			}
 			runtimeAnimController.clips = originalPairs;
@@ -100,8 +100,8 @@ public class Animation_Setting_ver2 : MonoBehaviour {
 	/// </summary>
 	public virtual void AnimLength()
 	{
-		ss = "Model/Animations/" + AnimationPrefab;
-		newClip = Resources.Load (ss, typeof(AnimationClip)) as AnimationClip;
+		clipPath = "Model/Animations/" + AnimationPrefab;
+		newClip = Resources.Load (clipPath, typeof(AnimationClip)) as AnimationClip;
 		Anim_Length = (int)(newClip.length * 30);
 	}
 

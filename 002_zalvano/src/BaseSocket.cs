@@ -11,11 +11,10 @@ namespace zalvano
 	{
 		public enum EventFlag : int
 		{
-			EVENT_FLAG_NONE	= 0,
+			NONE	= 0,
 			READ	= 1,
 			WRITE	= 2,
-			EVENT_FLAG_WRITE_BIT	= WRITE,
-			EVENT_FLAG_READ_WRITE	= READ | WRITE,
+			READ_WRITE	= READ | WRITE,
 		};
 
 		public enum SocketReturnCode : int

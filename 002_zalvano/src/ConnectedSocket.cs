@@ -14,7 +14,7 @@ namespace zalvano
 		public const int CONNECT_STATE_ERROR = 3;
 
 
-		private delegate SocketReturnCode notiyDelegate();
+		private delegate SocketReturnCode notifyDelegate();
 		//***********************************************
 		// Static Variables
 		//***********************************************
@@ -27,7 +27,7 @@ namespace zalvano
 		protected DataBuffer m_pSendBuf;
 		protected DataBuffer m_pPostBuf;
 		private bool m_bConnected;
-		private notiyDelegate m_fnNotify;
+		private notifyDelegate m_fnNotify;
 		protected int m_ConnectState;
 		protected int m_ConnectErrorCode;
 
@@ -434,7 +434,7 @@ namespace zalvano
 					case SocketReturnCode.OK:
 						if (IsConnected())
 						{
-							m_EventFlag &= ~EventFlag.EVENT_FLAG_WRITE_BIT;
+							m_EventFlag &= ~EventFlag.WRITE;
 						}
 						break;
 					case SocketReturnCode.ERROR:

@@ -25,7 +25,7 @@ namespace zalvano
 		//*******************
 		// function
 		//*******************
-		// iniialize
+		// initialize
 		public LightTimer()
 		{
 			m_StopWatch = new Stopwatch();

@@ -288,16 +288,16 @@ public class ProcessUnit {
     /// </summary>
     public MessageMeta.MSGMETA_RET_CODE SendMessageToPu(MessageMeta metaData){
         // RelayConnectorを走査し、宛先になりそうなのが見つからなかったらError
-        int IdxForNotFound = -1;
+        int connectorIdx = -1;
         for(int i = 0; i< m_RelayConnector.Count; i++){
             if(m_RelayConnector[i] != null && m_RelayConnector[i].SendPUUID == metaData.sadr){
-                IdxForNotFound = i;
+                connectorIdx = i;
                 break;
             }
         }
-        if(IdxForNotFound < 0)  return MessageMeta.MSGMETA_RET_CODE.MSGMETA_RET_ERROR;
+        if(connectorIdx < 0)  return MessageMeta.MSGMETA_RET_CODE.MSGMETA_RET_ERROR;
 
-        if((m_RelayConnector[IdxForNotFound].Post(metaData)) == Connector.CONNECTOR_RET_CODE.OK) return MessageMeta.MSGMETA_RET_CODE.MSGMETA_RET_SUCCEEDED;
+        if((m_RelayConnector[connectorIdx].Post(metaData)) == Connector.CONNECTOR_RET_CODE.OK) return MessageMeta.MSGMETA_RET_CODE.MSGMETA_RET_SUCCEEDED;
         return MessageMeta.MSGMETA_RET_CODE.MSGMETA_RET_ERROR;
     }
 

@@ -260,7 +260,7 @@ namespace zalvano
 			{
 				// Events are cleared before removal so that a socket deregistered elsewhere is no
 				// longer polled for read or write.
-				i_pSocket.SetEvent(BaseSocket.EventFlag.EVENT_FLAG_NONE);
+				i_pSocket.SetEvent(BaseSocket.EventFlag.NONE);
 				EraseSocket(i_pSocket.GetId());
 				retCode = SOCKETMANAGER_RET_CODE.OK;
 			}
@@ -434,7 +434,7 @@ namespace zalvano
 				pSocket = (BaseSocket)m.Value;
 				// Write interest is turned on by this step. ConnectedSocket.PollResult clears the
 				// write bit again once a send returns OK.
-				pSocket.SetEvent(BaseSocket.EventFlag.EVENT_FLAG_READ_WRITE);
+				pSocket.SetEvent(BaseSocket.EventFlag.READ_WRITE);
 			}
 			m_mapOutPollingRequestSocketList.Clear();
 			Utility.THREAD_SAFE_UNLOCK(m_SetOutPollingRequestSocketListMutex);

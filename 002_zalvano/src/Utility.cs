@@ -59,12 +59,12 @@ namespace zalvano
 		
 		public static string ByteToHex(ref byte[] bt)
 		{
-			string hsstring = "";
+			string hexString = "";
 			for (int i = 0; i < bt.Length; i++)
 			{
-				hsstring += string.Format("{0:X2}", bt[i]);
+				hexString += string.Format("{0:X2}", bt[i]);
 			}
-			return hsstring;
+			return hexString;
 		}
 		
 		public static string ToHex(uint value)
