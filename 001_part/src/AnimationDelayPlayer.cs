@@ -29,7 +29,6 @@ public class AnimationDelayPlayer : MonoBehaviour {
 
 	public virtual void Animation_Setting()
 	{
-		bool key = true;
 		if(LoopFC == DelayTime)
 		{
 			// Layer -1 and time 0 restart the named state from its beginning, even if it is
@@ -40,7 +39,7 @@ public class AnimationDelayPlayer : MonoBehaviour {
 				Loop_Setting = true;
 			repeat++;
 		}
-		if(Loop_Setting == key)
+		if(Loop_Setting)
 		{
 			if(!Regist)
 			{
@@ -72,9 +71,8 @@ public class AnimationDelayPlayer : MonoBehaviour {
 
 	public virtual void Update () {
 
-		bool key = true;
 		// repeat counts plays, and once it reaches Loop this component stops replaying.
-		if(repeat<Loop && wait == key )
+		if(repeat<Loop && wait)
 			Animation_Setting();
 		LoopFrameCount();
 

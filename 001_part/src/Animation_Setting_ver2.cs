@@ -58,7 +58,6 @@ public class Animation_Setting_ver2 : MonoBehaviour {
 
 	public virtual void Animation_Setting()
 	{
-		bool key = true;
 		if(LoopFC == DelayTime)
 		{
 			// Speed is applied only on the first trigger, not on replays.
@@ -69,7 +68,7 @@ public class Animation_Setting_ver2 : MonoBehaviour {
 				Loop_Setting = true;
 			repeat++;
 		}
-		if(Loop_Setting == key)
+		if(Loop_Setting)
 		{
 			if(!Regist)
 			{
@@ -112,8 +111,7 @@ public class Animation_Setting_ver2 : MonoBehaviour {
 	
 	public virtual void Update () {
 		
-		bool key = true;
-		if(repeat<Loop && wait == key )
+		if(repeat<Loop && wait)
 			Animation_Setting();
 		LoopFrameCount();
 		

@@ -20,7 +20,6 @@ public class EffectSpawner : MonoBehaviour {
 
 	public virtual void Effect_Setting()
 	{
-		bool key = true;
 		if(LoopFC == DelayTime)
 		{
 			setEffect = (GameObject)Instantiate(EffectPrefab,transform.position,transform.rotation);
@@ -30,7 +29,7 @@ public class EffectSpawner : MonoBehaviour {
 			// Loop 3 spawns three times.
 			repeat+=2;
 		}
-		if(repeat>1 && Loop_Setting == key)
+		if(repeat>1 && Loop_Setting)
 		{
 			if(!Regist)
 			{
@@ -62,8 +61,7 @@ public class EffectSpawner : MonoBehaviour {
 	
 	public virtual void Update () {
 
-		bool key = true;
-		if(repeat<Loop+1 && wait == key )
+		if(repeat<Loop+1 && wait)
 			Effect_Setting();
 		// Only the most recent instance is held in setEffect, so only that one is destroyed. This
 		// also stops any further spawns.

@@ -334,7 +334,7 @@ namespace zalvano
 		///
 		public void DisconnectAll()
 		{
-			List<cRPC_ID.RpcConnectedInfo> list = new List<global::zalvano.cRPC_ID.RpcConnectedInfo>();
+			List<cRPC_ID.RpcConnectedInfo> list = new List<cRPC_ID.RpcConnectedInfo>();
 
 			this.GetRpcConnectedInfoList(ref list);
 

@@ -276,12 +276,11 @@ namespace zalvano
 		{
 			foreach ( DictionaryEntry m in m_mapSocketList )
 			{
-				BaseSocket pSock, retSock;
+				BaseSocket pSock;
 				pSock = (BaseSocket)m.Value;
 				if (id == pSock.GetId())
 				{
-					retSock = pSock;
-					return retSock;
+					return pSock;
 				}
 			}
 

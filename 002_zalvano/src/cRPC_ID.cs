@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Linq;
 using System.Collections.Generic;
-using zalvano;
 
 namespace zalvano
 {
